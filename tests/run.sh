@@ -27,13 +27,17 @@ ended() # waits up to 30 s for the service to exit, then kills it; returns its e
 start nolicence
 ended; rc=$?
 check "exits with 255 without a licence file (was $rc)" test $rc = 255
-check "event log holds the failed start from cynedex" bash -c 'grep -alF "Source: cynedex" "$0"/*/*.log | xargs grep -alF "$(printf "Failed\tto execute Run:\tSystem.IO.FileNotFoundException")" | xargs grep -aqF "cynedex.lic"' "$work/nolicence.log"
+entry=$(cat "$work"/nolicence.log/Application/*.log | tr -d '\0')
+check "event log holds the failed start from cynedex" bash -c '[[ $0 == *"Source: cynedex"*"$1"*cynedex.lic* ]]' \
+	"$entry" $'Failed\tto execute Run:\tSystem.IO.FileNotFoundException'
 
 # Start and stop: the engine runs under the licence file's text until SIGTERM stops it through OnStop.
 licence="test licence $RANDOM$RANDOM"
 echo "$licence" > "$work/cynedex.lic"
 start run
-for i in $(seq 60); do grep -qF "$licence" "$work/run.err" && break; sleep 0.5; done
+# mono-service catches SIGTERM only after OnStart has returned, so wait for its handler (SigCgt bit 15) too.
+caught() { (( 0x$(awk '/SigCgt/ { print $2 }' /proc/$pid/status) >> 14 & 1 )); }
+for i in $(seq 60); do grep -qF "$licence" "$work/run.err" && caught && break; sleep 0.5; done
 check "engine runs under the licence file's text" grep -qF "licence: $licence" "$work/run.err"
 kill -TERM $pid; ended; rc=$?
 check "engine stops on SIGTERM" grep -qF "engine stopped" "$work/run.err"
