@@ -111,7 +111,9 @@ namespace MelriDex.Service
         {
             try
             {
-                PrintRuntime.Stop();
+                int result = PrintRuntime.Stop();
+                if (result != 0)
+                    throw new ExternalException("IPDSDLL.dll Stop returned error code " + result, result);
             }
             catch (System.Exception x)
             {
@@ -140,11 +142,18 @@ namespace MelriDex.Service
 			    using (LicensingManager manager = new LicensingManager())
 			    {
 			        // Run blocks this thread for as long as the native engine runs, so the
-			        // LicensingManager stays undisposed until Run returns. Its int result is
-			        // ignored; only an exception reaches the handler below.
-			        PrintRuntime.Run(manager.GetLicenseInfo());
+			        // LicensingManager stays undisposed until Run returns. A nonzero result is
+			        // the engine's error code and goes to the handler below as an exception.
+			        int result = PrintRuntime.Run(manager.GetLicenseInfo());
+			        if (result != 0)
+			            throw new ExternalException("IPDSDLL.dll Run returned error code " + result, result);
 			    }
             }
+			catch (System.Threading.ThreadAbortException)
+			{
+			    // The process is ending after a stop and the runtime aborts this background
+			    // thread; that is no failure of Run.
+			}
 			catch (System.Exception x)
 			{
 			    // Full ToString is logged here, not just Message, so the stack trace from the

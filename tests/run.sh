@@ -22,6 +22,21 @@ ended() # waits up to 30 s for the service to exit, then kills it; returns its e
 	kill -KILL $pid 2>/dev/null
 	wait $pid
 }
+running() # text, name: waits up to 30 s for the engine's text and, as mono-service catches SIGTERM
+{          # only after OnStart has returned, for its handler (SigCgt bit 15) too
+	caught() { (( 0x$(awk '/SigCgt/ { print $2 }' /proc/$pid/status) >> 14 & 1 )); }
+	for i in $(seq 60); do grep -qF "$1" "$work/$2.err" && caught && break; sleep 0.5; done
+}
+engine() # body of Run, Stop's result: builds a test engine in place of the stand-in; its Stop sets s
+{
+	cc -shared -fPIC -x c -o "$work/IPDSDLL.dll" - <<-EOF
+	#include <unistd.h>
+	static volatile int s;
+	int run(const char *info) { write(2, "running\n", 8); $1 }
+	int stop(void) { s = 1; return ${2:-0}; }
+	__asm__(".globl \"#1\"\n.set \"#1\", run\n.globl \"#2\"\n.set \"#2\", stop\n");
+	EOF
+}
 
 # Failure: with no licence file the start thread logs the exception and the process exits with -1.
 start nolicence
@@ -35,13 +50,33 @@ check "event log holds the failed start from cynedex" bash -c '[[ $0 == *"Source
 licence="test licence $RANDOM$RANDOM"
 echo "$licence" > "$work/cynedex.lic"
 start run
-# mono-service catches SIGTERM only after OnStart has returned, so wait for its handler (SigCgt bit 15) too.
-caught() { (( 0x$(awk '/SigCgt/ { print $2 }' /proc/$pid/status) >> 14 & 1 )); }
-for i in $(seq 60); do grep -qF "$licence" "$work/run.err" && caught && break; sleep 0.5; done
+running "$licence" run
 check "engine runs under the licence file's text" grep -qF "licence: $licence" "$work/run.err"
 kill -TERM $pid; ended; rc=$?
 check "engine stops on SIGTERM" grep -qF "engine stopped" "$work/run.err"
 check "exits with 0 after SIGTERM (was $rc)" test $rc = 0
+
+# Stop: an engine that takes a moment to return from Run after Stop ends the service cleanly too.
+engine 'while (!s) usleep(1000); usleep(300000); return 0;'
+start slowstop
+running running slowstop
+kill -TERM $pid; ended; rc=$?
+check "exits with 0 when Run returns after the stop (was $rc)" test $rc = 0
+
+# Failure: an engine whose Stop returns an error code ends the service with -1.
+engine 'while (!s) usleep(1000); return 0;' 5
+start stoperror
+running running stoperror
+kill -TERM $pid; ended; rc=$?
+check "exits with 255 when Stop returns an error code (was $rc)" test $rc = 255
+check "event log holds Stop's error code" grep -qa "Stop returned error code 5" "$work"/stoperror.log/Application/*.log
+
+# Failure: an engine whose Run returns an error code ends the service the same way.
+engine 'return 3;'
+start runerror
+ended; rc=$?
+check "exits with 255 when Run returns an error code (was $rc)" test $rc = 255
+check "event log holds Run's error code" grep -qa "Run returned error code 3" "$work"/runerror.log/Application/*.log
 
 echo "$passed passed, $failed failed"
 test $failed = 0
