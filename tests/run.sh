@@ -22,8 +22,9 @@ ended() # waits up to 30 s for the service to exit, then kills it; returns its e
 	kill -KILL $pid 2>/dev/null
 	wait $pid
 }
-running() # text, name: waits up to 30 s for the engine's text and, as mono-service catches SIGTERM
-{          # only after OnStart has returned, for its handler (SigCgt bit 15) too
+# mono-service catches SIGTERM only after OnStart has returned.
+running() # text, name: waits up to 30 s for the engine's text and mono-service's SIGTERM handler (SigCgt bit 15)
+{
 	caught() { (( 0x$(awk '/SigCgt/ { print $2 }' /proc/$pid/status) >> 14 & 1 )); }
 	for i in $(seq 60); do grep -qF "$1" "$work/$2.err" && caught && break; sleep 0.5; done
 }
