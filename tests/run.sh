@@ -28,13 +28,13 @@ running() # text, name: waits up to 30 s for the engine's text and mono-service'
 	caught() { (( 0x$(awk '/SigCgt/ { print $2 }' /proc/$pid/status) >> 14 & 1 )); }
 	for i in $(seq 60); do grep -qF "$1" "$work/$2.err" && caught && break; sleep 0.5; done
 }
-engine() # body of Run, Stop's result: builds a test engine in place of the stand-in; its Stop sets s
+engine() # body of Run, Stop's result: builds a test engine in place of the stand-in; its Stop sets stopped
 {
 	cc -shared -fPIC -x c -o "$work/IPDSDLL.dll" - <<-EOF
 	#include <unistd.h>
-	static volatile int s;
+	static volatile int stopped;
 	int run(const char *info) { write(2, "running\n", 8); $1 }
-	int stop(void) { s = 1; return ${2:-0}; }
+	int stop(void) { stopped = 1; return ${2:-0}; }
 	__asm__(".globl \"#1\"\n.set \"#1\", run\n.globl \"#2\"\n.set \"#2\", stop\n");
 	EOF
 }
@@ -58,14 +58,14 @@ check "engine stops on SIGTERM" grep -qF "engine stopped" "$work/run.err"
 check "exits with 0 after SIGTERM (was $rc)" test $rc = 0
 
 # Stop: an engine that takes a moment to return from Run after Stop ends the service cleanly too.
-engine 'while (!s) usleep(1000); usleep(300000); return 0;'
+engine 'while (!stopped) usleep(1000); usleep(300000); return 0;'
 start slowstop
 running running slowstop
 kill -TERM $pid; ended; rc=$?
 check "exits with 0 when Run returns after the stop (was $rc)" test $rc = 0
 
 # Failure: an engine whose Stop returns an error code ends the service with -1.
-engine 'while (!s) usleep(1000); return 0;' 5
+engine 'while (!stopped) usleep(1000); return 0;' 5
 start stoperror
 running running stoperror
 kill -TERM $pid; ended; rc=$?
